@@ -1,4 +1,3 @@
-using SatBrivaDor.FoodServicesSAT.Frontend;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -116,110 +115,7 @@ namespace SatBrivaDor
 
                 Log.Logar("Server - Dados recebidos no socket - tamanho: " + dados.TrimEnd('\0').Length);
 
-                var arraydados = dados.Split(new string[] { "|||" }, StringSplitOptions.None);
-
-                string tipoEquipamentoSat = ConfigurationManager.AppSettings.Get("TipoEquipamentoSat");
-
-                if (arraydados.Length > 1)
-                {
-                    string operacao = arraydados[1];
-
-                    Log.Logar("Server - tokens - Inicio - " + operacao);
-
-                    if (operacao.Equals("EM"))
-                    {
-                        Log.Logar("Server - tokens: " + "***" + ", " + arraydados[4] + ", " + arraydados[5] + ", " + arraydados[6] + ", " + arraydados[7]);
-
-                        if (listaNumeroSessao.Contains(arraydados[4]))
-                        {
-                            Console.WriteLine("Requisição duplicada: " + arraydados[4]);
-                            Log.Logar("Server - Requisição duplicada - " + arraydados[4]);
-                        }
-                        else
-                        {
-                            listaNumeroSessao.Add(arraydados[4]);
-
-                            string xml = arraydados[2].Replace("\0", string.Empty);
-
-                            if (tipoEquipamentoSat.Equals("ELGIN2"))
-                            {
-                                ComunicacaoSatElgin2.comunicarSat(operacao, xml, arraydados[3], arraydados[4], arraydados[5], arraydados[6], arraydados[7], arraydados[8]);
-                            }
-                            else if (tipoEquipamentoSat.Equals("GERSAT") || tipoEquipamentoSat.Equals("EPSON"))
-                            {
-                                ComunicacaoSatEpsonGertec.comunicarSat(operacao, xml, arraydados[3], arraydados[4], arraydados[5], arraydados[6], arraydados[7], arraydados[8]);
-                            }
-                            else if (tipoEquipamentoSat.Equals("SWEDA"))
-                            {
-                                ComunicacaoSatSweda.comunicarSat(operacao, xml, arraydados[3], arraydados[4], arraydados[5], arraydados[6], arraydados[7], arraydados[8]);
-                            }
-                            else if (tipoEquipamentoSat.Equals("DIMEP"))
-                            {
-                                ComunicacaoSatDimep.comunicarSat(operacao, xml, arraydados[3], arraydados[4], arraydados[5], arraydados[6], arraydados[7], arraydados[8]);
-                            }
-                            else if (tipoEquipamentoSat.Equals("TANCA"))
-                            {
-                                ComunicacaoSatTanca.ComunicarSat(operacao, xml, arraydados[3], arraydados[4], arraydados[5], arraydados[6], arraydados[7], arraydados[8]);
-                            }
-                            else if (tipoEquipamentoSat.Equals("BEMATECH"))
-                            {
-                                ComunicacaoSatBematech.ComunicarSat(operacao, xml, arraydados[3], arraydados[4], arraydados[5], arraydados[6], arraydados[7], arraydados[8]);
-                            }
-                            else if (tipoEquipamentoSat.Equals("EMULADOR"))
-                            {
-                                ComunicacaoSatEmulador.comunicarSat(operacao, xml, arraydados[3], arraydados[4], arraydados[5], arraydados[6], arraydados[7], arraydados[8]);
-                            }
-                        }
-                    }
-                    else if (operacao.Equals("CN"))
-                    {
-                        if (listaNumeroSessaoCancelamento.Contains(arraydados[4]))
-                        {
-                            Console.WriteLine("Requisição duplicada: " + arraydados[4]);
-
-                            Log.Logar("Server - Requisição duplicada - " + arraydados[4]);
-                        }
-                        else
-                        {
-                            listaNumeroSessaoCancelamento.Add(arraydados[4]);
-
-                            Log.Logar("Server - Cancelamento - inicio");
-
-                            string xml = arraydados[2].Replace("\0", string.Empty);
-
-                            Log.Logar("Server - tokens: "  + "***" + ", " + arraydados[4] + ", " + arraydados[5] + ", " + arraydados[6]);
-
-                            if (tipoEquipamentoSat.Equals("ELGIN2"))
-                            {
-                                ComunicacaoSatElgin2.comunicarSatCancelamento(operacao, xml, arraydados[3], arraydados[4], arraydados[5], arraydados[6], arraydados[7]);
-                            }
-                            else if (tipoEquipamentoSat.Equals("GERSAT") || tipoEquipamentoSat.Equals("EPSON"))
-                            {
-                                ComunicacaoSatEpsonGertec.comunicarSatCancelamento(operacao, xml, arraydados[3], arraydados[4], arraydados[5], arraydados[6], arraydados[7]);
-                            }
-                            else if (tipoEquipamentoSat.Equals("SWEDA"))
-                            {
-                                ComunicacaoSatSweda.comunicarSatCancelamento(operacao, xml, arraydados[3], arraydados[4], arraydados[5], arraydados[6], arraydados[7]);
-                            }
-                            else if (tipoEquipamentoSat.Equals("DIMEP"))
-                            {
-                                ComunicacaoSatDimep.comunicarSatCancelamento(operacao, xml, arraydados[3], arraydados[4], arraydados[5], arraydados[6], arraydados[7]);
-                            }
-                            else if (tipoEquipamentoSat.Equals("TANCA"))
-                            {
-                                ComunicacaoSatTanca.ComunicarSatCancelamento(operacao, xml, arraydados[3], arraydados[4], arraydados[5], arraydados[6], arraydados[7]);
-                            }
-                            else if (tipoEquipamentoSat.Equals("BEMATECH"))
-                            {
-                                ComunicacaoSatBematech.ComunicarSatCancelamento(operacao, xml, arraydados[3], arraydados[4], arraydados[5], arraydados[6], arraydados[7]);
-                            }
-                            else if (tipoEquipamentoSat.Equals("EMULADOR"))
-                            {
-                                ComunicacaoSatEmulador.comunicarSatCancelamento(operacao, xml, arraydados[3], arraydados[4], arraydados[5], arraydados[6], arraydados[7]);
-                            }
-                        }
-                    }
-                }
+                ProcessarDados(dados);
 
                 tcpClient.Close();
             }
@@ -230,6 +126,114 @@ namespace SatBrivaDor
                 Log.Logar("Server - ERRO StackTrace: " + e.StackTrace);
 
                 Console.Write(e);
+            }
+        }
+
+        public static void ProcessarDados(string dados)
+        {
+            var arraydados = dados.Split(new string[] { "|||" }, StringSplitOptions.None);
+
+            string tipoEquipamentoSat = ConfigurationManager.AppSettings.Get("TipoEquipamentoSat");
+
+            if (arraydados.Length > 1)
+            {
+                string operacao = arraydados[1];
+
+                Log.Logar("Server - tokens - Inicio - " + operacao);
+
+                if (operacao.Equals("EM"))
+                {
+                    Log.Logar("Server - tokens: " + "***" + ", " + arraydados[4] + ", " + arraydados[5] + ", " + arraydados[6] + ", " + arraydados[7]);
+
+                    if (listaNumeroSessao.Contains(arraydados[4]))
+                    {
+                        Console.WriteLine("Requisição duplicada: " + arraydados[4]);
+                        Log.Logar("Server - Requisição duplicada - " + arraydados[4]);
+                    }
+                    else
+                    {
+                        listaNumeroSessao.Add(arraydados[4]);
+
+                        string xml = arraydados[2].Replace("\0", string.Empty);
+
+                        if (tipoEquipamentoSat.Equals("ELGIN2"))
+                        {
+                            ComunicacaoSatElgin2.comunicarSat(operacao, xml, arraydados[3], arraydados[4], arraydados[5], arraydados[6], arraydados[7], arraydados[8]);
+                        }
+                        else if (tipoEquipamentoSat.Equals("GERSAT") || tipoEquipamentoSat.Equals("EPSON"))
+                        {
+                            ComunicacaoSatEpsonGertec.comunicarSat(operacao, xml, arraydados[3], arraydados[4], arraydados[5], arraydados[6], arraydados[7], arraydados[8]);
+                        }
+                        else if (tipoEquipamentoSat.Equals("SWEDA"))
+                        {
+                            ComunicacaoSatSweda.comunicarSat(operacao, xml, arraydados[3], arraydados[4], arraydados[5], arraydados[6], arraydados[7], arraydados[8]);
+                        }
+                        else if (tipoEquipamentoSat.Equals("DIMEP"))
+                        {
+                            ComunicacaoSatDimep.comunicarSat(operacao, xml, arraydados[3], arraydados[4], arraydados[5], arraydados[6], arraydados[7], arraydados[8]);
+                        }
+                        else if (tipoEquipamentoSat.Equals("TANCA"))
+                        {
+                            ComunicacaoSatTanca.ComunicarSat(operacao, xml, arraydados[3], arraydados[4], arraydados[5], arraydados[6], arraydados[7], arraydados[8]);
+                        }
+                        else if (tipoEquipamentoSat.Equals("BEMATECH"))
+                        {
+                            ComunicacaoSatBematech.ComunicarSat(operacao, xml, arraydados[3], arraydados[4], arraydados[5], arraydados[6], arraydados[7], arraydados[8]);
+                        }
+                        else if (tipoEquipamentoSat.Equals("EMULADOR"))
+                        {
+                            ComunicacaoSatEmulador.comunicarSat(operacao, xml, arraydados[3], arraydados[4], arraydados[5], arraydados[6], arraydados[7], arraydados[8]);
+                        }
+                    }
+                }
+                else if (operacao.Equals("CN"))
+                {
+                    if (listaNumeroSessaoCancelamento.Contains(arraydados[4]))
+                    {
+                        Console.WriteLine("Requisição duplicada: " + arraydados[4]);
+
+                        Log.Logar("Server - Requisição duplicada - " + arraydados[4]);
+                    }
+                    else
+                    {
+                        listaNumeroSessaoCancelamento.Add(arraydados[4]);
+
+                        Log.Logar("Server - Cancelamento - inicio");
+
+                        string xml = arraydados[2].Replace("\0", string.Empty);
+
+                        Log.Logar("Server - tokens: "  + "***" + ", " + arraydados[4] + ", " + arraydados[5] + ", " + arraydados[6]);
+
+                        if (tipoEquipamentoSat.Equals("ELGIN2"))
+                        {
+                            ComunicacaoSatElgin2.comunicarSatCancelamento(operacao, xml, arraydados[3], arraydados[4], arraydados[5], arraydados[6], arraydados[7]);
+                        }
+                        else if (tipoEquipamentoSat.Equals("GERSAT") || tipoEquipamentoSat.Equals("EPSON"))
+                        {
+                            ComunicacaoSatEpsonGertec.comunicarSatCancelamento(operacao, xml, arraydados[3], arraydados[4], arraydados[5], arraydados[6], arraydados[7]);
+                        }
+                        else if (tipoEquipamentoSat.Equals("SWEDA"))
+                        {
+                            ComunicacaoSatSweda.comunicarSatCancelamento(operacao, xml, arraydados[3], arraydados[4], arraydados[5], arraydados[6], arraydados[7]);
+                        }
+                        else if (tipoEquipamentoSat.Equals("DIMEP"))
+                        {
+                            ComunicacaoSatDimep.comunicarSatCancelamento(operacao, xml, arraydados[3], arraydados[4], arraydados[5], arraydados[6], arraydados[7]);
+                        }
+                        else if (tipoEquipamentoSat.Equals("TANCA"))
+                        {
+                            ComunicacaoSatTanca.ComunicarSatCancelamento(operacao, xml, arraydados[3], arraydados[4], arraydados[5], arraydados[6], arraydados[7]);
+                        }
+                        else if (tipoEquipamentoSat.Equals("BEMATECH"))
+                        {
+                            ComunicacaoSatBematech.ComunicarSatCancelamento(operacao, xml, arraydados[3], arraydados[4], arraydados[5], arraydados[6], arraydados[7]);
+                        }
+                        else if (tipoEquipamentoSat.Equals("EMULADOR"))
+                        {
+                            ComunicacaoSatEmulador.comunicarSatCancelamento(operacao, xml, arraydados[3], arraydados[4], arraydados[5], arraydados[6], arraydados[7]);
+                        }
+                    }
+                }
             }
         }
     }
