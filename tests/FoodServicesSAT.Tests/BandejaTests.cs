@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using SatBrivaDor;
@@ -23,7 +24,7 @@ namespace FoodServicesSAT.Tests
         {
             var menu = ProgramaFixture.Menu(programa.Contexto);
 
-            Assert.Equal(new[] { "Versão: " + Application.ProductVersion, "Informações", "Sair" }, menu.Cast<MenuItem>().Select(item => item.Text));
+            Assert.Equal(new[] { "Versão: " + typeof(SatBrivaDorContext).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion, "Informações", "Sair" }, menu.Cast<MenuItem>().Select(item => item.Text));
             Assert.StartsWith(Environment.NewLine + "Inicio do Log" + Environment.NewLine, ProgramaFixture.LerLog());
             using (var cliente = new WebSocket("ws://127.0.0.1:3000/sat"))
             {
@@ -36,7 +37,7 @@ namespace FoodServicesSAT.Tests
         public void InformacoesAbreAJanelaComOTipoDoEquipamentoEDepoisSoAFoca()
         {
             var informacoes = ProgramaFixture.Menu(programa.Contexto)[1];
-            var clique = new Thread(informacoes.PerformClick);
+            var clique = new Thread(informacoes.PerformClick) { IsBackground = true };
             clique.Start();
 
             Configuration janela = null;
