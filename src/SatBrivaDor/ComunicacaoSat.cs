@@ -41,6 +41,10 @@ namespace SatBrivaDor
             catch (Exception e)
             {
                 Console.Write(e);
+
+                Log.Logar("ComunicacaoSat - enviarRespostaBrivaDor - ERRO Message: " + e.Message);
+                Log.Logar("ComunicacaoSat - enviarRespostaBrivaDor - ERRO InnerException: " + e.InnerException);
+                Log.Logar("ComunicacaoSat - enviarRespostaBrivaDor - ERRO StackTrace: " + e.StackTrace);
             }
         }
     }

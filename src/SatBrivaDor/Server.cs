@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
@@ -106,18 +107,22 @@ namespace SatBrivaDor
                 Log.Logar("Server - Dados recebidos no socket - bytes: " + DateTime.Now.ToString());
 
                 byte[] message = new byte[tcpClient.ReceiveBufferSize];
+                var recebidos = new MemoryStream();
 
-                clientStream.Read(message, 0, tcpClient.ReceiveBufferSize);
+                do
+                {
+                    int lidos = clientStream.Read(message, 0, message.Length);
+                    recebidos.Write(message, 0, lidos);
+                }
+                while (clientStream.DataAvailable);
 
                 Log.Logar("Server - Dados recebidos no socket - read: " + DateTime.Now.ToString());
 
-                var dados = Encoding.UTF8.GetString(message);
+                var dados = Encoding.UTF8.GetString(recebidos.ToArray());
 
                 Log.Logar("Server - Dados recebidos no socket - tamanho: " + dados.TrimEnd('\0').Length);
 
                 ProcessarDados(dados);
-
-                tcpClient.Close();
             }
             catch(Exception e)
             {
@@ -126,6 +131,10 @@ namespace SatBrivaDor
                 Log.Logar("Server - ERRO StackTrace: " + e.StackTrace);
 
                 Console.Write(e);
+            }
+            finally
+            {
+                ((TcpClient)client).Close();
             }
         }
 
@@ -145,15 +154,23 @@ namespace SatBrivaDor
                 {
                     Log.Logar("Server - tokens: " + "***" + ", " + arraydados[4] + ", " + arraydados[5] + ", " + arraydados[6] + ", " + arraydados[7]);
 
-                    if (listaNumeroSessao.Contains(arraydados[4]))
+                    bool duplicada;
+                    lock (listaNumeroSessao)
+                    {
+                        duplicada = listaNumeroSessao.Contains(arraydados[4]);
+                        if (!duplicada)
+                        {
+                            listaNumeroSessao.Add(arraydados[4]);
+                        }
+                    }
+
+                    if (duplicada)
                     {
                         Console.WriteLine("Requisição duplicada: " + arraydados[4]);
                         Log.Logar("Server - Requisição duplicada - " + arraydados[4]);
                     }
                     else
                     {
-                        listaNumeroSessao.Add(arraydados[4]);
-
                         string xml = arraydados[2].Replace("\0", string.Empty);
 
                         if (tipoEquipamentoSat.Equals("ELGIN2"))
@@ -188,7 +205,17 @@ namespace SatBrivaDor
                 }
                 else if (operacao.Equals("CN"))
                 {
-                    if (listaNumeroSessaoCancelamento.Contains(arraydados[4]))
+                    bool duplicada;
+                    lock (listaNumeroSessaoCancelamento)
+                    {
+                        duplicada = listaNumeroSessaoCancelamento.Contains(arraydados[4]);
+                        if (!duplicada)
+                        {
+                            listaNumeroSessaoCancelamento.Add(arraydados[4]);
+                        }
+                    }
+
+                    if (duplicada)
                     {
                         Console.WriteLine("Requisição duplicada: " + arraydados[4]);
 
@@ -196,8 +223,6 @@ namespace SatBrivaDor
                     }
                     else
                     {
-                        listaNumeroSessaoCancelamento.Add(arraydados[4]);
-
                         Log.Logar("Server - Cancelamento - inicio");
 
                         string xml = arraydados[2].Replace("\0", string.Empty);

@@ -51,6 +51,8 @@ namespace SatBrivaDor
                 }
                 Console.WriteLine("Client &gt; " + sData);
             }
+
+            client.Close();
         }
     }
 }

@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using SatBrivaDor;
 using Xunit;
 
@@ -50,6 +53,11 @@ namespace FoodServicesSAT.Tests
             Assert.Equal("", resposta["chaveAcesso"]);
             Assert.Equal(sessao + "|06000|0000|Emitido com sucesso|||" + Convert.ToBase64String(Encoding.ASCII.GetBytes(Xml)), resposta["respostaSat"]);
             Assert.Contains("Server - tokens: ***, " + sessao + ", 42, 11222333000181, 7", ProgramaFixture.LerLog());
+
+            programa.Cliente.Send(Venda(NovaSessao()).Replace(programa.UrlRetorno, "127.0.0.1:1/retorno"));
+            programa.Cliente.Send(Venda(NovaSessao()));
+            programa.ProximaResposta();
+            Assert.Contains("ComunicacaoSat - enviarRespostaBrivaDor - ERRO Message: ", ProgramaFixture.LerLog());
         }
 
         [Fact]
@@ -99,6 +107,48 @@ namespace FoodServicesSAT.Tests
             var log = ProgramaFixture.LerLog();
             Assert.Contains("ComunicacaoSat - ERRO Message: ", log);
             Assert.Contains("WebSocketSat - ERRO Message: ", log);
+        }
+
+        [Fact]
+        public void MesmaSessaoEmVariasConexoesAoMesmoTempoEEnviadaUmaVez()
+        {
+            // After a long day the list holds many sessions, and the duplicate check takes as long.
+            var lista = (List<string>)typeof(Server).GetField("listaNumeroSessao", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            for (var dia = 0; dia < 200000; dia++)
+            {
+                lista.Add("dia" + dia);
+            }
+            var sessoes = new string[10];
+            for (var rodada = 0; rodada < sessoes.Length; rodada++)
+            {
+                sessoes[rodada] = NovaSessao();
+            }
+            var largada = new Barrier(8);
+            var conexoes = new Thread[8];
+            for (var i = 0; i < conexoes.Length; i++)
+            {
+                conexoes[i] = new Thread(() =>
+                {
+                    foreach (var sessao in sessoes)
+                    {
+                        largada.SignalAndWait();
+                        Server.ProcessarDados(Venda(sessao));
+                    }
+                });
+                conexoes[i].Start();
+            }
+            foreach (var conexao in conexoes)
+            {
+                conexao.Join();
+            }
+
+            // Each post is recorded before the back-office answers it, so all of them are here now.
+            var enviadas = 0;
+            while (programa.Respostas.TryTake(out _))
+            {
+                enviadas++;
+            }
+            Assert.Equal(sessoes.Length, enviadas);
         }
 
         [Theory]
