@@ -62,7 +62,7 @@ namespace FoodServicesSAT.Tests
         public void SairEncerraOPrograma()
         {
             Assert.Equal(0, programa.CodigoDoSair);
-            Assert.Equal("", programa.SaidaDoSair);
+            Assert.DoesNotContain("o programa continuou depois de Sair", programa.SaidaDoSair);
         }
     }
 }

@@ -163,7 +163,7 @@ namespace FoodServicesSAT.Tests
         public void CadaTipoEquipamentoChegaAoSeuSatEAoBackOffice(string tipo)
         {
             // Mono reads appSettings once a process, so each type runs the dispatch in a domain of its own, as after a restart.
-            var configuracao = Path.Combine(Path.GetTempPath(), "FoodServicesSAT-" + tipo + ".config");
+            var configuracao = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FoodServicesSAT-" + tipo + ".config");
             File.WriteAllText(configuracao, File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile).Replace("\"EMULADOR\"", "\"" + tipo + "\""));
             var dominio = AppDomain.CreateDomain(tipo, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = configuracao });
             var sessao = NovaSessao();
