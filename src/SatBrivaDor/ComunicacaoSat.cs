@@ -18,15 +18,13 @@ namespace SatBrivaDor
 
         protected static void enviarRespostaBrivaDor(string resposta, string numeroSessao, string vendaId, string cnpj, string empresaId, string urlRetorno, string chaveAcesso, string xmlEnvio, string operacao)
         {
-            byte[] response = null;
-
             try
             {
                 Log.Logar("ComunicacaoSat - enviarRespostaBrivaDor: " + numeroSessao + ", " + vendaId + ", " + cnpj + ", " + empresaId + ", " + chaveAcesso + ", " + xmlEnvio + ", " + operacao);
 
                 urlRetorno = urlRetorno.Replace("\0", string.Empty);
 
-                response = Http.Post("http://" + urlRetorno, new NameValueCollection()
+                Http.Post("http://" + urlRetorno, new NameValueCollection()
                 {
                     { "numeroSessao", numeroSessao },
                     { "vendaId", vendaId },

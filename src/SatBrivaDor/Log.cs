@@ -24,7 +24,7 @@ namespace SatBrivaDor
                 {
                     if (!Directory.Exists(localPasta))
                     {
-                        DirectoryInfo di = Directory.CreateDirectory(localPasta);
+                        Directory.CreateDirectory(localPasta);
                     }
 
                     var writerParaLimpar = new StreamWriter(local);

@@ -69,9 +69,7 @@ namespace SatBrivaDor
                     double numeroSessao = gerador.NextDouble() * 90000;
                     double numeroFinal = Math.Floor(numeroSessao) + 10000;
 
-                    var conversao = numeroFinal.ToString();
-
-                    IntPtr consultaSat = ConsultarSAT(int.Parse(conversao));
+                    IntPtr consultaSat = ConsultarSAT((int)numeroFinal);
                     string retornoConsultaSat = Marshal.PtrToStringAnsi(consultaSat);
 
                     Log.Logar("Server - Consulta sat - Fim: " + retornoConsultaSat);
