@@ -60,8 +60,7 @@ namespace SatBrivaDor
                     IntPtr retornoSat = EnviarDadosVenda(sessaoNumero, codigoAtivacao, xml);
                     sRetorno = Marshal.PtrToStringAnsi(retornoSat);
                     string retLog = "";
-                    // The emulator reply is logged only up to 37 characters. A 120-character reply
-                    // logs as 37 and is forwarded whole.
+                    // The emulator reply is logged only up to 37 characters and is forwarded whole.
                     if (sRetorno.Length > 37)
                     {
                         retLog = sRetorno.Substring(0, 37);

@@ -7,8 +7,7 @@ using System.Windows.Forms;
 namespace SatBrivaDor
 {
     /// <summary>
-    /// Sweda flavour bound to SATDLL.dll. Its method names start in lower case, unlike the Bematech
-    /// and Tanca classes.
+    /// Sweda flavour bound to SATDLL.dll.
     /// </summary>
     class ComunicacaoSatSweda : ComunicacaoSat
     {

@@ -24,8 +24,7 @@ namespace SatBrivaDor
         private static extern IntPtr CancelarUltimaVenda(IntPtr numeroSessao, [MarshalAs(UnmanagedType.LPStr)] string codigoDeAtivacao, [MarshalAs(UnmanagedType.LPStr)] string chaveAcesso, [MarshalAs(UnmanagedType.LPStr)] string dadosVenda);
 
         /// <summary>
-        /// A bad numeroSessao throws to the caller, since it is parsed before the try. An int-sized
-        /// value is required, for example "123".
+        /// A bad numeroSessao throws to the caller, since it is parsed before the try.
         /// </summary>
         public static void ComunicarSat(string operacao, string xml, string codigoAtivacao, string numeroSessao, string vendaId, string cnpj, string empresaId, string urlRetorno)
         {
@@ -42,8 +41,7 @@ namespace SatBrivaDor
                 // nothing is forwarded.
                 sRetorno = Marshal.PtrToStringAnsi(retornoSat);
                 string retLog = "";
-                // Only the log is cut to 100 characters. A 250-character reply is logged as 100
-                // but forwarded as 250.
+                // Only the log is cut to 100 characters. The whole reply is forwarded.
                 if (sRetorno.Length > 100)
                 {
                     retLog = sRetorno.Substring(0, 100);
